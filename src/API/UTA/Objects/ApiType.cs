@@ -1,0 +1,16 @@
+namespace TsmWebService.API.UTA.Objects
+{
+    using Newtonsoft.Json.Converters;
+    using Newtonsoft.Json;
+
+    [JsonConverter(typeof(StringEnumConverter))]
+    public enum ApiType
+    {
+        Auto,
+        Uto,
+        Tsm6,
+        Service,
+        Shell,
+        Sql
+    }
+}

@@ -1,0 +1,11 @@
+namespace TsmWebService.API.UTA.Objects
+{
+    using Newtonsoft.Json.Converters;
+    using Newtonsoft.Json;
+
+    [JsonConverter(typeof(StringEnumConverter))]
+    public enum SessionProperty
+    {
+        Timeout
+    }
+}
