@@ -1,0 +1,7 @@
+namespace TsmWebService.Common.Data.Tsm6.Legacy
+{
+}
+
+namespace TsmWebService.Common.Data.Extensions
+{
+}
