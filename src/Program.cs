@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Http.Features.Authentication;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
+using System.IO;
 using TsmWebService.Authentication;
 using TsmWebService.Common.Data.OData;
 using TsmWebService.Common.Data.Tsm6;
@@ -17,8 +18,10 @@ namespace TsmWebService
     {
         public static void Main(string[] args)
         {
-            // An explicit web root keeps its path set when the folder is missing.
-            var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, WebRootPath = "wwwroot" });
+            var builder = WebApplication.CreateBuilder(args);
+            // StaticCompressionRedirect combines paths with the web root, which is unset while
+            // its folder is missing.
+            builder.Environment.WebRootPath = builder.Environment.WebRootPath ?? Path.Combine(builder.Environment.ContentRootPath, "wwwroot");
 
             builder.Services.AddSerilog((services, logger) => logger.ReadFrom.Configuration(builder.Configuration));
 

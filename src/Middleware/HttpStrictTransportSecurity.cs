@@ -50,6 +50,8 @@ namespace TsmWebService.Middleware
                 {
                     var httpsUrl = new UriBuilder(context.Request.GetEncodedUrl());
                     httpsUrl.Scheme = Uri.UriSchemeHttps;
+                    // An implied http port 80 is dropped; an explicit port is kept.
+                    httpsUrl.Port = context.Request.Host.Port ?? -1;
 
                     context.Response.Redirect(httpsUrl.Uri.ToString(), permanent: _permRedir);
                     return;

@@ -93,9 +93,9 @@ namespace TsmWebService.Middleware
                     if (!string.IsNullOrWhiteSpace(apiKey))
                     {
                         var path = context.Request.Path.ToString().Split('/');
-                        if (path.Count() >= 3)
+                        if (path.Count() >= 4)
                         {
-                            var source = path[2];
+                            var source = path[3];
                             // Init TSM6 session from API source.
                             if (_apiService.TryGetSource(source, out IApiDataSource dataSource))
                             {

@@ -19,11 +19,22 @@ namespace TsmWebService.Tests
     public class ServiceFixture : WebApplicationFactory<Program>
     {
         public static readonly string Repository = FindRepository();
-        public readonly string Sources = Path.Combine(Path.GetTempPath(), "tsm-tests-" + Guid.NewGuid().ToString("N"), "sources");
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "tsm-tests-" + Guid.NewGuid().ToString("N"));
+        public static readonly string Sources = Path.Combine(Root, "sources");
 
+        /// <summary>
+        /// Auto finds demo and other (whose company differs), Allowed names shop on a
+        /// lower-case path, and wwwroot holds app.js beside its app.js.gz.
+        /// </summary>
         public ServiceFixture()
         {
-            CopyDemo("demo");
+            CopyDemo(Path.Combine(Sources, "demo", "TSM"));
+            var other = CopyDemo(Path.Combine(Sources, "other", "TSM"));
+            File.AppendAllText(Path.Combine(other, "tsm.sql"), "UPDATE settings SET value = 'Other Services' WHERE name = 'company';");
+            CopyDemo(Path.Combine(Root, "allowed", "tsm"));
+            Directory.CreateDirectory(Path.Combine(Root, "wwwroot"));
+            File.WriteAllText(Path.Combine(Root, "wwwroot", "app.js"), "plain");
+            File.WriteAllText(Path.Combine(Root, "wwwroot", "app.js.gz"), "zipped");
         }
 
         private static string FindRepository()
@@ -35,12 +46,11 @@ namespace TsmWebService.Tests
         }
 
         /// <summary>
-        /// Copies the demo data source, without its database, under the Auto folder as id.
+        /// Copies the demo data source, without its database, to the folder given.
         /// </summary>
-        public string CopyDemo(string id)
+        public static string CopyDemo(string to)
         {
             var from = Path.Combine(Repository, "stubs", "sources", "demo", "TSM");
-            var to = Path.Combine(Sources, id, "TSM");
             Directory.CreateDirectory(to);
             foreach (var name in new[] { "TSM.EXE", "tsm.exe", "tsm.sql" })
                 File.Copy(Path.Combine(from, name), Path.Combine(to, name));
@@ -52,11 +62,22 @@ namespace TsmWebService.Tests
             builder.UseSetting("Worker:Path", Path.Combine(Repository, "stubs", "tsmworker.exe"));
             builder.UseSetting("Tsm6:Auto:0", Sources);
             builder.UseSetting("Tsm6:Default", "demo");
+            builder.UseSetting("Tsm6:Allowed:shop:Path", Path.Combine(Root, "allowed", "tsm"));
+            builder.UseSetting("Tsm6:Timeouts:Idle", "5");
+            builder.UseWebRoot(Path.Combine(Root, "wwwroot"));
         }
 
-        public async Task<JObject> SendAsync(HttpMethod method, string url, object body = null, string token = null)
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+            Directory.Delete(Root, true);
+        }
+
+        public async Task<JObject> SendAsync(HttpMethod method, string url, object body = null, string token = null, string apiKey = null)
         {
             var request = new HttpRequestMessage(method, url);
+            if (apiKey != null)
+                request.Headers.Add("apiKey", apiKey);
             if (body != null)
                 request.Content = new StringContent(body as string ?? JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
             if (token != null)
@@ -67,10 +88,17 @@ namespace TsmWebService.Tests
             return envelope;
         }
 
-        public async Task<string> LoginAsync(string source = "demo")
+        public async Task<string> LoginAsync(string source = "demo", string path = null)
         {
-            var login = await SendAsync(HttpMethod.Post, "/tsm6/v1/" + source + "/session", new { user = new { id = "jsmith", password = "secret" }, dataSource = new { } });
+            var login = await SendAsync(HttpMethod.Post, "/tsm6/v1/" + source + "/session", new { user = new { id = "jsmith", password = "secret" }, dataSource = new { path } });
             return (string)login["result"]["token"];
+        }
+
+        public async Task<JToken> CallAsync(string token, string function, params object[] arguments)
+        {
+            var call = await SendAsync(HttpMethod.Post, "/tsm6/v1/demo/call", new { function, arguments }, token);
+            Assert.Equal(200, (int)call["status"]);
+            return call["result"];
         }
     }
 

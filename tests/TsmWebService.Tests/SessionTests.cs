@@ -45,5 +45,45 @@ namespace TsmWebService.Tests
             var empty = await _service.SendAsync(HttpMethod.Post, "/tsm6/v1/demo/session", "");
             Assert.Equal(400, (int)empty["status"]);
         }
+
+        [Fact]
+        public async Task LogoutByEitherRouteEndsTheSession()
+        {
+            var token = await _service.LoginAsync();
+            var logout = await _service.SendAsync(HttpMethod.Delete, "/tsm6/v1/demo/session/" + token, token: token);
+            Assert.True((bool)logout["result"]);
+            Assert.Equal(401, (int)(await _service.SendAsync(HttpMethod.Get, "/tsm6rest/v1/demo/customer", token: token))["status"]);
+
+            token = await _service.LoginAsync();
+            logout = await _service.SendAsync(HttpMethod.Delete, "/tsm6rest/v1/demo/session", token: token);
+            Assert.True((bool)logout["result"]);
+            Assert.Equal(401, (int)(await _service.SendAsync(HttpMethod.Delete, "/tsm6rest/v1/demo/session", token: token))["status"]);
+        }
+
+        [Fact]
+        public async Task RequestsWithoutASessionAnswerTheUnauthorizedEnvelope()
+        {
+            var none = await _service.SendAsync(HttpMethod.Post, "/tsm6/v1/demo/call", new { function = "isalive" });
+            Assert.Equal(401, (int)none["status"]);
+            Assert.Equal("Unauthorized and no Authorization header provided", (string)none["message"]);
+
+            var unknown = await _service.SendAsync(HttpMethod.Get, "/tsm6rest/v1/demo/customer", token: System.Guid.NewGuid().ToString());
+            Assert.Equal(401, (int)unknown["status"]);
+            Assert.Equal("Unauthorized with the provided Authorization header", (string)unknown["message"]);
+
+            var missing = await _service.SendAsync(HttpMethod.Get, "/no/such/path");
+            Assert.Equal(404, (int)missing["status"]);
+            Assert.Equal("The path: '/no/such/path' has no handler for method: GET", (string)missing["message"]);
+        }
+
+        [Fact]
+        public async Task AnApiKeyRequestGetsASessionOnTheDataSourceOfItsPath()
+        {
+            var other = await _service.SendAsync(HttpMethod.Post, "/tsm6/v1/other/call", new { function = "v_find", arguments = new[] { "company" } }, apiKey: "demo-key");
+            Assert.Equal("Other Services", (string)other["result"]);
+
+            var demo = await _service.SendAsync(HttpMethod.Get, "/tsm6rest/v1/demo/customer/ACME", apiKey: "demo-key");
+            Assert.Equal("Acme Corporation", (string)demo["result"]["ORGNAME"]);
+        }
     }
 }

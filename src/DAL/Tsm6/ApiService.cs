@@ -120,7 +120,7 @@ namespace TsmWebService.DAL.Tsm6
                 // Paths that do not exist are dropped silently and are not searched later either.
                 if (Directory.Exists(autoPath.Value))
                 {
-                    _autoSourcePaths.Add(autoPath.Value);
+                    _autoSourcePaths.Add(Path.GetFullPath(autoPath.Value));
                     Log.Logger.Debug("Added automatic datasource path: {0}", autoPath.Value);
                 }
             }
