@@ -67,9 +67,9 @@ namespace TsmWebService.Tests
             builder.UseWebRoot(Path.Combine(Root, "wwwroot"));
         }
 
-        protected override void Dispose(bool disposing)
+        public override async ValueTask DisposeAsync()
         {
-            base.Dispose(disposing);
+            await base.DisposeAsync();
             Directory.Delete(Root, true);
         }
 
