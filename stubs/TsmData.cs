@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Microsoft.Data.Sqlite;
 
 namespace TsmWebService
@@ -122,16 +123,10 @@ namespace TsmWebService
             }
             var rows = new List<List<object>>();
             foreach (IEnumerable row in (IEnumerable)fields)
-                rows.Add(new List<object>(Cast(row)));
+                rows.Add(row.Cast<object>().ToList());
             for (int i = 0; i < rows[0].Count; i++)
                 result.Add(new KeyValuePair<string, object>(Convert.ToString(Plain(rows[0][i])), rows[1][i]));
             return result;
-        }
-
-        private static IEnumerable<object> Cast(IEnumerable row)
-        {
-            foreach (var item in row)
-                yield return item;
         }
 
         /// <summary>

@@ -32,16 +32,12 @@ namespace TsmWebService
 
         public string v_find(object state, object name)
         {
-            using (var connection = TsmData.Open(TsmData.StatePath(state)))
-            using (var command = TsmData.Command(connection, "SELECT value FROM settings WHERE name = @p0", name))
-                return Convert.ToString(command.ExecuteScalar()) ?? string.Empty;
+            return Convert.ToString(Scalar(state, "SELECT value FROM settings WHERE name = @p0", name));
         }
 
         public string get_label(object state, object name)
         {
-            using (var connection = TsmData.Open(TsmData.StatePath(state)))
-            using (var command = TsmData.Command(connection, "SELECT label FROM labels WHERE name = @p0", name))
-                return Convert.ToString(command.ExecuteScalar()) ?? string.Empty;
+            return Convert.ToString(Scalar(state, "SELECT label FROM labels WHERE name = @p0", name));
         }
 
         public object[,] get_label_array(object state, object names)
@@ -101,12 +97,8 @@ namespace TsmWebService
         /// </summary>
         public int check_login(object state, object id, object password)
         {
-            using (var connection = TsmData.Open(TsmData.StatePath(state)))
-            using (var command = TsmData.Command(connection, "SELECT rowid FROM employ WHERE employeeid = @p0 AND password = @p1", id, password))
-            {
-                var row = command.ExecuteScalar();
-                return row == null ? -1 : Convert.ToInt32(row);
-            }
+            var row = Scalar(state, "SELECT rowid FROM employ WHERE employeeid = @p0 AND password = @p1", id, password);
+            return row == null ? -1 : Convert.ToInt32(row);
         }
 
         public bool create_record(object state, object table, object fields)
@@ -135,6 +127,13 @@ namespace TsmWebService
             using (var connection = TsmData.Open(TsmData.StatePath(state)))
             using (var command = TsmData.Command(connection, sql, values))
                 return TsmData.Table(command);
+        }
+
+        private static object Scalar(object state, string sql, params object[] values)
+        {
+            using (var connection = TsmData.Open(TsmData.StatePath(state)))
+            using (var command = TsmData.Command(connection, sql, values))
+                return command.ExecuteScalar();
         }
 
         private static bool Execute(object state, string sql, params object[] values)

@@ -7,7 +7,6 @@ using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace TsmWebService.Tests
@@ -22,25 +21,19 @@ namespace TsmWebService.Tests
             _service = service;
         }
 
-        private async Task<JToken> LoginAnswerAsync(string source, string path = null)
-        {
-            var login = await _service.SendAsync(HttpMethod.Post, "/tsm6/v1/" + source + "/session", new { user = new { id = "jsmith", password = "secret" }, dataSource = new { path } });
-            return login["result"];
-        }
-
         [Fact]
         public async Task DataSourcesComeFromAllowedAutoAndDefault()
         {
-            Assert.Equal("shop", (string)(await LoginAnswerAsync("shop"))["dataSource"]["id"]);
+            Assert.Equal("shop", (string)(await _service.LoginAnswerAsync("shop"))["dataSource"]["id"]);
             ServiceFixture.CopyDemo(Path.Combine(ServiceFixture.Sources, "late", "TSM"));
-            Assert.Equal("late", (string)(await LoginAnswerAsync("Late"))["dataSource"]["id"]);
+            Assert.Equal("late", (string)(await _service.LoginAnswerAsync("Late"))["dataSource"]["id"]);
 
-            var unknown = await LoginAnswerAsync("unknown");
+            var unknown = await _service.LoginAnswerAsync("unknown");
             Assert.Equal("demo", (string)unknown["dataSource"]["id"]);
             Assert.Equal(5000, (double)unknown["idleTimeout"]);
             Assert.Equal(30000, (double)unknown["callTimeout"]);
 
-            var byPath = await LoginAnswerAsync("any", Path.Combine(ServiceFixture.Sources, "other", "TSM"));
+            var byPath = await _service.LoginAnswerAsync("any", Path.Combine(ServiceFixture.Sources, "other", "TSM"));
             Assert.Equal("other", (string)byPath["dataSource"]["id"]);
             var badPath = await _service.SendAsync(HttpMethod.Post, "/tsm6/v1/demo/session", new { user = new { id = "jsmith", password = "secret" }, dataSource = new { path = "/no/such/source" } });
             Assert.Equal(403, (int)badPath["status"]);

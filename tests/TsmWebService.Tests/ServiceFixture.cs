@@ -88,10 +88,15 @@ namespace TsmWebService.Tests
             return envelope;
         }
 
-        public async Task<string> LoginAsync(string source = "demo", string path = null)
+        public async Task<JToken> LoginAnswerAsync(string source, string path = null)
         {
             var login = await SendAsync(HttpMethod.Post, "/tsm6/v1/" + source + "/session", new { user = new { id = "jsmith", password = "secret" }, dataSource = new { path } });
-            return (string)login["result"]["token"];
+            return login["result"];
+        }
+
+        public async Task<string> LoginAsync(string source = "demo")
+        {
+            return (string)(await LoginAnswerAsync(source))["token"];
         }
 
         public async Task<JToken> CallAsync(string token, string function, params object[] arguments)
