@@ -64,9 +64,13 @@ namespace TsmWebService
             return record.GetLength(0) > 1 ? (object)record : false;
         }
 
+        /// <summary>
+        /// The first option names the format ("UTC", "ARRAY"); the rest are the values of @p0,
+        /// @p1 and so on.
+        /// </summary>
         public object[,] tsm_query_array(object state, object select, params object[] options)
         {
-            return Query(state, Convert.ToString(select));
+            return Query(state, Convert.ToString(select), options.Skip(1).ToArray());
         }
 
         public int tsm_query_count(object state, object select)

@@ -40,6 +40,8 @@ namespace TsmWebService.Tests
             Assert.Equal("Globex Pty Ltd", (string)xml[1]["orgname"]);
             var single = JArray.Parse((string)await _service.CallAsync(token, "tsm_query", Customers + " LIMIT 1", "XML"));
             Assert.Single(single);
+            var bracket = JArray.Parse((string)await _service.CallAsync(token, "tsm_query", "SELECT action || ' [urgent]' AS action FROM servcard LIMIT 1", "XML"));
+            Assert.Equal("Replace pump [urgent]", (string)Assert.Single(bracket)["action"]);
 
             var raw = (string)await _service.CallAsync(token, "tsm_query", Customers, true);
             Assert.StartsWith("<VFPData><row><customerid>ACME</customerid>", raw);
@@ -132,6 +134,9 @@ namespace TsmWebService.Tests
             var batch = JObject.Parse(await (await _service.CreateClient().SendAsync(request)).Content.ReadAsStringAsync());
             Assert.Equal("Demo Services", (string)batch["calls"]["company"]["result"]["result"]);
             Assert.Equal("Customer", (string)batch["calls"]["label"]["result"]["result"]);
+
+            var noArguments = await _service.SendAsync(HttpMethod.Post, "/tsm6/v1/demo/batchcall", new { calls = new { company = new { function = "v_find" }, label = new { function = "get_label", arguments = new[] { "customerid" } } } }, token);
+            Assert.Equal(400, (int)noArguments["status"]);
         }
     }
 }

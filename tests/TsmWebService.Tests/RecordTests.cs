@@ -27,6 +27,9 @@ namespace TsmWebService.Tests
 
             var job = await _service.SendAsync(HttpMethod.Get, rest + "servcard/1002", token: token);
             Assert.Equal("Service air conditioner", (string)job["result"]["ACTION"]);
+            var notANumber = await _service.SendAsync(HttpMethod.Get, rest + "servcard/abc", token: token);
+            Assert.Equal(500, (int)notANumber["status"]);
+            Assert.StartsWith("Key 'abc' of servcard is not a number", (string)notANumber["message"]);
 
             var created = await _service.SendAsync(HttpMethod.Post, rest + "customer", new { customerid = "INITECH", orgname = "Initech", custtype = "TRADE" }, token);
             Assert.Equal(201, (int)created["status"]);

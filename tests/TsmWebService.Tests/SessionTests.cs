@@ -33,6 +33,9 @@ namespace TsmWebService.Tests
             Assert.Equal("Demo Services Pty Ltd", (string)session["dataSource"]["externalName"]);
             Assert.Equal("John Smith", (string)session["user"]["name"]);
             Assert.Null(session["user"]["password"]);
+
+            var noDataSource = await _service.SendAsync(HttpMethod.Post, "/tsm6/v1/demo/session", new { user = new { id = "jsmith", password = "secret" } });
+            Assert.Equal("demo", (string)noDataSource["result"]["dataSource"]["id"]);
         }
 
         [Fact]
@@ -44,6 +47,8 @@ namespace TsmWebService.Tests
 
             var empty = await _service.SendAsync(HttpMethod.Post, "/tsm6/v1/demo/session", "");
             Assert.Equal(400, (int)empty["status"]);
+            var noUser = await _service.SendAsync(HttpMethod.Post, "/tsm6/v1/demo/session", new { dataSource = new { } });
+            Assert.Equal(400, (int)noUser["status"]);
         }
 
         [Fact]

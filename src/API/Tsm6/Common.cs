@@ -36,7 +36,9 @@ namespace TsmWebService.API.Tsm6
                     apiResult.Value = json.Substring(startProperty, json.Length - startProperty - 1);
                 else
                     apiResult.Value = json;
-                if (startArray == 0)
+                // The value is wrapped whenever it is not an array, even when a '[' appears inside
+                // it, such as in a single row whose text holds one.
+                if (!((string)apiResult.Value).StartsWith("["))
                 {
                     // An element with no content ends up as the truncated "nul" and is treated as
                     // empty.
@@ -70,9 +72,9 @@ namespace TsmWebService.API.Tsm6
                 }
                 else
                 {
-                    // Only the first data row is kept; an array with only a header row throws
-                    // here.
-                    apiResult.Value = new Tsm6Table(value).First();
+                    // Only the first data row is kept; an array with only a header row becomes an
+                    // empty object.
+                    apiResult.Value = (object)new Tsm6Table(value).FirstOrDefault() ?? new object();
 
                     timer?.Log("Object converted");
                 }
@@ -186,7 +188,7 @@ namespace TsmWebService.API.Tsm6
                 tw = new XmlTextWriter(sw);
                 serializer.Serialize(tw, o);
             }
-            catch (Exception ) { }
+            catch (Exception ) { throw; }
             finally
             {
                 sw.Close();
@@ -368,7 +370,7 @@ namespace TsmWebService.API.Tsm6
             /// Walks columns by position, so duplicate names appear once per column, unlike Keys.
             /// </summary>
             public KeyValuePair<string, object> Current { get { return new KeyValuePair<string, object>(TableRow.Table.KeyList[CurIdx], TableRow[CurIdx]); } }
-            object System.Collections.IEnumerator.Current { get { return TableRow[CurIdx]; } }
+            object System.Collections.IEnumerator.Current { get { return Current; } }
             public void Dispose()
             {
 

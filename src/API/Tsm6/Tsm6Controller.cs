@@ -21,7 +21,7 @@ namespace TsmWebService.API.Tsm6
             Timer timer = new Timer("Login");
             Result result = new Result();
 
-            if (session == null)
+            if (session?.user == null)
             {
                 result.result = false;
                 result.message = $"Invalid session object";
@@ -32,6 +32,7 @@ namespace TsmWebService.API.Tsm6
 
             session.user.id = session?.user?.id?.ToUpper();
             session.user.password = session?.user?.password ?? string.Empty;
+            session.dataSource = session.dataSource ?? new DataSource();
 
             if (!string.IsNullOrWhiteSpace(session?.dataSource?.id) && !string.Equals(dataSourceId, session.dataSource.id, StringComparison.OrdinalIgnoreCase))
             {
@@ -118,7 +119,7 @@ namespace TsmWebService.API.Tsm6
                 result.result = session;
                 result.status = (int)System.Net.HttpStatusCode.OK;
 
-                Log.Debug("Sucessful login for {0}, to {1}, token {2}", session.user.id, session.dataSource.id, session.token);
+                Log.Debug("Sucessful login for {0}, to {1}", session.user.id, session.dataSource.id);
             }
             else
             {
@@ -208,7 +209,13 @@ namespace TsmWebService.API.Tsm6
             }
 
             if (!batch.CheckArguments(timer))
-                batch.calls.Values.Max();
+            {
+                result.result = false;
+                result.message = "Invalid argument list";
+                result.status = (int)System.Net.HttpStatusCode.BadRequest;
+
+                return result.ObjectResult();
+            }
 
             timer.Log("Starting Batch Dispatch");
 

@@ -41,10 +41,10 @@ namespace TsmWebService.API.Tsm6
         public async System.Threading.Tasks.Task<IActionResult> RetrieveMultiple([FromRoute] string entityType)
         {
             // The whole query string is parsed, but only the select string built for the entity
-            // type reaches the dispatch.
+            // type and the values of its where clauses reach the dispatch.
             var query = new UTObjects.Query(HttpContext.Request.Query);
             var select = query.SelectString(entityType);
-            var apiResult = await ApiSession.DispatchAsync(string.Empty, "get_records", select, "UTC");
+            var apiResult = await ApiSession.DispatchAsync(string.Empty, "get_records", select, "UTC", query.Parameters);
             var result = new Result(apiResult);
             return result.ObjectResult();
         }

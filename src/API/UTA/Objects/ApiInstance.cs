@@ -24,7 +24,7 @@ namespace TsmWebService.API.UTA.Objects
                         
                         Host =  context.Request.Host.Host,
                         
-                        Port =  context.Request.Host.Port.GetValueOrDefault(),
+                        Port =  context.Request.Host.Port ?? -1,
                         
                         Path =  context.Request.PathBase + "/" + Type.ToString().ToLower() + "/"
                     };

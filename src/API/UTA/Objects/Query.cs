@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using TsmWebService.API;
 using Microsoft.Extensions.Primitives;
 using Microsoft.AspNetCore.Http;
@@ -25,6 +27,12 @@ namespace TsmWebService.API.UTA.Objects
         static private IDictionary<string, string> IntegerKeyMap {get;set;}
 
         static private IDictionary<string, string> StringKeyMap {get;set;}
+
+        static private readonly object InitLock = new object();
+
+        static private readonly Regex NameList = new Regex(@"^\s*(\*|\w+)(\s*,\s*(\*|\w+))*\s*$");
+
+        static private readonly Regex WhereClause = new Regex(@"^\s*(?<name>\w+)\s*(?<op><>|!=|<=|>=|=|<|>|LIKE)\s*(?<value>'(?:[^']|'')*'|-?\d+(?:\.\d+)?)\s*$", RegexOptions.IgnoreCase);
 
         public string Table {
             get {
@@ -59,9 +67,9 @@ namespace TsmWebService.API.UTA.Objects
                 if(this.Fields.Count() == 0)
                     return " * ";
                 else if(Fields.Count == 1)
-                    return Fields.First();
+                    return Names(Fields.First());
 
-                return String.Join(", ", Fields);
+                return String.Join(", ", Fields.Select(Names));
             }
         }
 
@@ -88,6 +96,8 @@ namespace TsmWebService.API.UTA.Objects
                     this._key = result;
                 else if(StringKeyMap.ContainsKey(Table))
                     this._key = value;
+                else if(!int.TryParse(value as string, out result))
+                    throw new ArgumentException($"Key '{value}' of {Table} is not a number", "value");
                 else
                     this._key = result;
             }
@@ -95,26 +105,29 @@ namespace TsmWebService.API.UTA.Objects
 
         private void Init() {
 
-            if(IntegerKeyMap == null) {
-                IntegerKeyMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            lock(InitLock) {
 
-                IntegerKeyMap.Add("servcard", "servcardid");
+                if(IntegerKeyMap == null) {
+                    IntegerKeyMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-                IntegerKeyMap.Add("invoices", "invnumber");
-            }
+                    IntegerKeyMap.Add("servcard", "servcardid");
+
+                    IntegerKeyMap.Add("invoices", "invnumber");
+                }
             
-            if(StringKeyMap == null) {
+                if(StringKeyMap == null) {
                 
-                StringKeyMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    StringKeyMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                     
-                StringKeyMap.Add("employ", "employeeid");
+                    StringKeyMap.Add("employ", "employeeid");
                 
-                StringKeyMap.Add("customer", "customerid");
+                    StringKeyMap.Add("customer", "customerid");
 
-                StringKeyMap.Add("code", "codeid");
+                    StringKeyMap.Add("code", "codeid");
 
-                StringKeyMap.Add("orders", "ordernumbe");
+                    StringKeyMap.Add("orders", "ordernumbe");
                 
+                }
             }
         }
 
@@ -190,12 +203,42 @@ namespace TsmWebService.API.UTA.Objects
                 }
             }
 
-            var result1 = "SELECT " + this.FieldString + " FROM " + table;
+            // Each where clause is a name, an operator and a value; the value is sent as the
+            // parameter @p0, @p1 and so on, and names must be plain words.
+            var clauses = Where.Select(w => WhereClause.Match(w)).ToList();
+
+            if(clauses.Any(m => !m.Success))
+                throw new ArgumentException("A where clause must be a name, an operator and a quoted text or a number", "w");
+
+            Parameters = clauses.Select(m => Value(m.Groups["value"].Value)).ToList();
+
+            Where = clauses.Select((m, i) => m.Groups["name"].Value + " " + m.Groups["op"].Value + " @p" + i).ToList();
+
+            var result1 = "SELECT " + this.FieldString + " FROM " + Names(table);
 
             if(HasWhere)
                 result1 += " WHERE " + WhereString;
 
             return result1;
+        }
+
+        private static string Names(string names) {
+
+            if(names == null || !NameList.IsMatch(names))
+                throw new ArgumentException($"'{names}' is not a name or a list of names", "names");
+
+            return names;
+        }
+
+        private static object Value(string literal) {
+
+            if(literal.StartsWith("'"))
+                return literal.Substring(1, literal.Length - 2).Replace("''", "'");
+
+            if(long.TryParse(literal, out long number))
+                return number;
+
+            return double.Parse(literal, CultureInfo.InvariantCulture);
         }
     }
 }
