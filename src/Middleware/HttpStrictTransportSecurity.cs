@@ -50,8 +50,9 @@ namespace TsmWebService.Middleware
                 {
                     var httpsUrl = new UriBuilder(context.Request.GetEncodedUrl());
                     httpsUrl.Scheme = Uri.UriSchemeHttps;
-                    // An implied http port 80 is dropped; an explicit port is kept.
-                    httpsUrl.Port = context.Request.Host.Port ?? -1;
+                    // The http port 80, implied or explicit, is dropped; any other explicit port is
+                    // kept.
+                    httpsUrl.Port = context.Request.Host.Port is int port && port != 80 ? port : -1;
 
                     context.Response.Redirect(httpsUrl.Uri.ToString(), permanent: _permRedir);
                     return;

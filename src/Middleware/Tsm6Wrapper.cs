@@ -52,6 +52,9 @@ namespace TsmWebService.Middleware
             }
             catch (Exception e)
             {
+                // Once the response has started no envelope can follow, so the server ends it.
+                if (context.Response.HasStarted)
+                    throw;
                 result = new Result(e);
             }
 

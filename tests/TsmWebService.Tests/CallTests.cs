@@ -110,6 +110,11 @@ namespace TsmWebService.Tests
             Assert.True(File.Exists(Path.Combine(folder, "TSMArchive", "J_1001", "report (1).pdf")));
             Assert.True(File.Exists(Path.Combine(folder, "MailAttachments", "mail.txt")));
 
+            var large = new byte[16 * 1024 * 1024];
+            new Random(1).NextBytes(large);
+            Assert.True((bool)await _service.CallAsync(token, "tsm_linkdoc", 1002, Convert.ToBase64String(large), "photo.jpg"));
+            Assert.Equal(large, File.ReadAllBytes(Path.Combine(folder, "TSMArchive", "J_1002", "photo.jpg")));
+
             var outside = await _service.SendAsync(HttpMethod.Post, "/tsm6/v1/demo/call", new { function = "tsm_linkdoc", arguments = new object[] { 1001, content, "../../escape.txt" } }, token);
             Assert.Equal(500, (int)outside["status"]);
             Assert.StartsWith("Attachment file name must stay inside the archive folder", (string)outside["message"]);

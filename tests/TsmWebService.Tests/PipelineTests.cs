@@ -53,6 +53,14 @@ namespace TsmWebService.Tests
             });
             Assert.Equal(301, http.Response.StatusCode);
             Assert.Equal("https://tsm.example/version", (string)http.Response.Headers["Location"]);
+            var port80 = await _service.Server.SendAsync(c =>
+            {
+                c.Request.Method = "GET";
+                c.Request.Host = new HostString("tsm.example:80");
+                c.Request.Path = "/version";
+                c.Connection.RemoteIpAddress = IPAddress.Parse("127.0.0.2");
+            });
+            Assert.Equal("https://tsm.example/version", (string)port80.Response.Headers["Location"]);
 
             var https = await _service.Server.SendAsync(c =>
             {

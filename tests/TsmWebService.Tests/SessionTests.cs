@@ -86,6 +86,8 @@ namespace TsmWebService.Tests
         {
             var other = await _service.SendAsync(HttpMethod.Post, "/tsm6/v1/other/call", new { function = "v_find", arguments = new[] { "company" } }, apiKey: "demo-key");
             Assert.Equal("Other Services", (string)other["result"]);
+            var upper = await _service.SendAsync(HttpMethod.Post, "/tsm6/v1/Other/call", new { function = "v_find", arguments = new[] { "company" } }, apiKey: "demo-key");
+            Assert.Equal("Other Services", (string)upper["result"]);
 
             var demo = await _service.SendAsync(HttpMethod.Get, "/tsm6rest/v1/demo/customer/ACME", apiKey: "demo-key");
             Assert.Equal("Acme Corporation", (string)demo["result"]["ORGNAME"]);

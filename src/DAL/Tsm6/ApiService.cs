@@ -231,7 +231,7 @@ namespace TsmWebService.DAL.Tsm6
         public override async Task<IApiSession> CreateSessionAsync(string path)
         {
             if (string.IsNullOrWhiteSpace(path))
-                path = _defaultDataSourceId;
+                path = _dataSources.TryGetValue(_defaultDataSourceId, out ApiDataSource defaultSource) ? defaultSource.Path : _defaultDataSourceId;
             path = path.Trim().ToLower();
             if (_dataSources.Count > 0)
             {
@@ -335,8 +335,8 @@ namespace TsmWebService.DAL.Tsm6
         /// </summary>
         public override bool TryGetSource(string sourceId, out IApiDataSource source)
         {
-            // The id is used as given here. Only the auto scan lower-cases it.
-            if (_dataSources.TryGetValue(sourceId, out ApiDataSource dataSource))
+            // Lower-cased like the registered ids.
+            if (_dataSources.TryGetValue(sourceId.ToLower(), out ApiDataSource dataSource))
             {
                 source = dataSource;
                 return true;
@@ -370,6 +370,7 @@ namespace TsmWebService.DAL.Tsm6
         public override bool TryRemoveSource(string sourceId)
         {
             ApiDataSource dataSource;
+            sourceId = sourceId.ToLower();
             if (_dataSources.TryGetValue(sourceId, out dataSource))
             {
                 // Same lock-and-compare rule as TryRemoveSession, so only the instance looked up
@@ -405,7 +406,9 @@ namespace TsmWebService.DAL.Tsm6
                 Log.Logger.Debug("Looking for datasource in {0}", autoPath);
                 var tsmPath = Path.Combine(autoPath, trimmedSourceId, "TSM");
                 var exe = Path.Combine(tsmPath, "TSM.EXE");
-                if (Directory.Exists(tsmPath) && File.Exists(exe))
+                // Only a folder directly inside the auto path, as the startup scan finds them.
+                var inside = Path.GetDirectoryName(Path.GetFullPath(Path.Combine(autoPath, trimmedSourceId))) == Path.TrimEndingDirectorySeparator(autoPath);
+                if (inside && Directory.Exists(tsmPath) && File.Exists(exe))
                 {
                     try
                     {

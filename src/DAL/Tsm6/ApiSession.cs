@@ -25,7 +25,7 @@ namespace TsmWebService.DAL.Tsm6
         /// Interlocked across threads.
         /// </summary>
         private long _lastUsed;
-        private long _callStart;
+        private long _callStart = DateTime.MaxValue.ToBinary();
         private Task<IApiResult> _loginTask;
 
         int pid;
@@ -48,8 +48,8 @@ namespace TsmWebService.DAL.Tsm6
 
         public bool Expired { get { return IdleDuration > IdleTimeout; } }
         /// <summary>
-        /// After EndCall the start time is DateTime.MaxValue, so the duration is negative and an
-        /// idle session never counts as hung.
+        /// Before the first call and after EndCall the start time is DateTime.MaxValue, so the
+        /// duration is negative and an idle session never counts as hung.
         /// </summary>
         public bool Hung { get { return CallDuration > CallTimeout; } }
 
@@ -84,9 +84,13 @@ namespace TsmWebService.DAL.Tsm6
                     catch (Exception ex)
                     {
                         Log.Warning(ex, "Exception on initial Global dispatch. Disposing Global and returning null");
-                        // Disposes the whole thread-local after a failed first dispatch, which
-                        // runs the kill and release callback below.
-                        _tsmGlobal.Dispose();
+                        // Releases the server object after a failed first dispatch; the thread-local
+                        // stays for later calls.
+                        try
+                        {
+                            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(global);
+                        }
+                        catch { }
                         try
                         {
                             global = null;
@@ -107,7 +111,7 @@ namespace TsmWebService.DAL.Tsm6
                 {
                     try
                     {
-                        var proc = Process.GetProcessById(pid);
+                        using var proc = Process.GetProcessById(pid);
                         if (!proc.HasExited)
                         {
                             Log.Debug("Terminating Process {0}", pid);
@@ -329,9 +333,16 @@ namespace TsmWebService.DAL.Tsm6
                     fs.Dispose();
                     throw;
                 }
-                // The write is not awaited; the stream is disposed when the write completes, so
-                // linking may begin before the bytes are all on disk.
-                Task write = fs.WriteAsync(targ, 0, targ.Length).ContinueWith(t => { fs.Dispose(); }); //write to new file, and release after completion
+                // The write is awaited and the stream released before linking, so the server gets
+                // the whole file; a failed write is thrown.
+                try
+                {
+                    await fs.WriteAsync(targ, 0, targ.Length); //write to new file
+                }
+                finally
+                {
+                    fs.Dispose(); //release after completion
+                }
                 while (argclonelist.Count < 8) argclonelist.Add(false);
                 // Drops the content and points the file name at the saved file, so the server gets
                 // a path rather than the payload.

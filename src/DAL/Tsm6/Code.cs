@@ -6,6 +6,7 @@ namespace TsmWebService.DAL.Tsm6
     public class Code : Tsm6Object
     {
         public override System.IComparable Key => Codeid;
+        public override string KeyName => "Codeid";
         public string Codeid { get; set; }
         public string Codetext { get; set; }
     }

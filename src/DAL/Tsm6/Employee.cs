@@ -8,6 +8,7 @@ namespace TsmWebService.DAL.Tsm6
     public class Employee : Tsm6Object
     {
         public override IComparable Key => Employeeid;
+        public override string KeyName => "Employeeid";
         public override string Table => "Employ";
         public string Employeeid { get; set; }
         public string Name { get; set; }

@@ -28,8 +28,8 @@ namespace TsmWebService.DAL.Tsm6
         [JsonIgnore] public virtual string SaveFuncName => "Tsm_TableUpdate";
         [JsonIgnore] public virtual string DeleteFuncName => "Tsm_Delete";
         /// <summary>
-        /// No setter, so nothing in the shown code assigns Seq.
+        /// Filled when a record is loaded, so the default Key finds its row.
         /// </summary>
-        public int? Seq { get; }
+        public int? Seq { get; set; }
     }
 }

@@ -65,7 +65,7 @@ namespace TsmWebService.DAL.Tsm6
                 Log.Warning("Terminating PID {0}", Pid);
                 try
                 {
-                    Process process = Process.GetProcessById(Pid);
+                    using Process process = Process.GetProcessById(Pid);
                     process.Kill();
                 }
                 catch (Exception e)

@@ -108,8 +108,6 @@ namespace TsmWebService.DAL.Tsm6
 
             this._timer?.Change(-1, -1);
 
-            this._timer = null;
-
             this._worker.Values.ToList().ForEach(w => {
                 if(w != null) {
                     w.Dispose();
@@ -125,6 +123,8 @@ namespace TsmWebService.DAL.Tsm6
 
                 this._scheduler.Dispose();
             }
+
+            this._timer = null;
         }
 
         public void Clear()
