@@ -58,8 +58,8 @@ namespace TsmWebService.Middleware
                     FileInfo gzipFileInfo = new FileInfo(gzipPath);
                     if (gzipFileInfo.Exists)
                     {
-                        var context2 = new StaticCompressionRedirectInfo() { OriginalFileInfo = originalFileInfo };
-                        context.Items.Add("StaticCompressionRedirectInfo", context2);
+                        var redirectInfo = new StaticCompressionRedirectInfo() { OriginalFileInfo = originalFileInfo };
+                        context.Items.Add("StaticCompressionRedirectInfo", redirectInfo);
                         context.Request.Path = gzipUrl;
                     }
                 }
@@ -94,10 +94,10 @@ namespace TsmWebService.Middleware
             object obj;
             if (ctx.Context.Items.TryGetValue("StaticCompressionRedirectInfo", out obj))
             {
-                var context = obj as StaticCompressionRedirectInfo;
+                var redirectInfo = obj as StaticCompressionRedirectInfo;
                 ctx.Context.Response.Headers["Content-Encoding"] = "gzip";
                 string contentType;
-                if (new FileExtensionContentTypeProvider().TryGetContentType(context.OriginalFileInfo.FullName, out contentType))
+                if (new FileExtensionContentTypeProvider().TryGetContentType(redirectInfo.OriginalFileInfo.FullName, out contentType))
                 {
                     ctx.Context.Response.Headers["Content-Type"] = contentType;
                 }

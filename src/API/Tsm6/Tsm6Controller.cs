@@ -184,11 +184,11 @@ namespace TsmWebService.API.Tsm6
                 return result.ObjectResult();
             }
 
-            IApiResult api_result = await ApiSession.DispatchAsync(string.Empty, call.function, call.arguments);
+            IApiResult apiResult = await ApiSession.DispatchAsync(string.Empty, call.function, call.arguments);
 
             timer.Log("Returned from API");
 
-            result = new Result(api_result);
+            result = new Result(apiResult);
 
             return result.ObjectResult();
         }

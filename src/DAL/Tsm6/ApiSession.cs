@@ -247,18 +247,18 @@ namespace TsmWebService.DAL.Tsm6
 
         public override async Task<IApiResult> ForceDispatchAsync(string functionName, params object[] args)
         {
-            object[] argclone = null;
+            object[] linkArgs = null;
             // Attachments are written to disk here first, then the server is linked to the saved
             // path instead of being sent the base64 content.
             if (functionName.Equals("tsm_linkdoc", StringComparison.OrdinalIgnoreCase))
             {
                 // Expects args[0] to be an object[] whose first item is a List of servcardid,
                 // base64 content and file name.
-                argclone = (object[])args[0];
-                var argclonelist = (List<object>)argclone[0];
-                int servcardid = Convert.ToInt32(argclonelist[0]);
-                string content = Convert.ToString(argclonelist[1]);
-                string filename = Convert.ToString(argclonelist[2]);
+                linkArgs = (object[])args[0];
+                var linkArgList = (List<object>)linkArgs[0];
+                int servcardid = Convert.ToInt32(linkArgList[0]);
+                string content = Convert.ToString(linkArgList[1]);
+                string filename = Convert.ToString(linkArgList[2]);
                 IApiResult res = await DispatchAsync("worker", "v_find", new object[] { "ArchiveDirectory" });
                 string path = Convert.ToString(res.Value);
                 if (string.IsNullOrWhiteSpace(path))
@@ -288,11 +288,11 @@ namespace TsmWebService.DAL.Tsm6
                 {
                     Directory.CreateDirectory(path);
                 }
-                var format = Path.Combine(path, filename);
+                var filePath = Path.Combine(path, filename);
                 // The trailing separator makes sure a sibling folder that shares the prefix cannot
                 // pass the containment check.
                 string folder = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                if (!Path.GetFullPath(format).StartsWith(folder, StringComparison.OrdinalIgnoreCase))
+                if (!Path.GetFullPath(filePath).StartsWith(folder, StringComparison.OrdinalIgnoreCase))
                 {
                     throw new ArgumentException("Attachment file name must stay inside the archive folder", "filename");
                 }
@@ -305,7 +305,7 @@ namespace TsmWebService.DAL.Tsm6
                     try
                     {
                         //create file, fail if it already exists
-                        fs = new FileStream(format, FileMode.CreateNew);
+                        fs = new FileStream(filePath, FileMode.CreateNew);
                     }
                     catch (SecurityException e)
                     {
@@ -315,17 +315,17 @@ namespace TsmWebService.DAL.Tsm6
                     catch (Exception e)
                     {
                         //File system exception - (Probably File exists)
-                        format = Path.Combine(path, Path.GetFileNameWithoutExtension(filename) + " (" + Convert.ToString(i) + ")" + Path.GetExtension(filename));
+                        filePath = Path.Combine(path, Path.GetFileNameWithoutExtension(filename) + " (" + Convert.ToString(i) + ")" + Path.GetExtension(filename));
                         i++;
                         if (i == 1000) throw;
                         continue;
                     }
                 }
                 //Update actual attachment, decode base64 string
-                byte[] targ = new byte[0];
+                byte[] bytes = new byte[0];
                 try
                 {
-                    targ = Convert.FromBase64String(content);
+                    bytes = Convert.FromBase64String(content);
                 }
                 catch (FormatException e)
                 {
@@ -337,19 +337,19 @@ namespace TsmWebService.DAL.Tsm6
                 // the whole file; a failed write is thrown.
                 try
                 {
-                    await fs.WriteAsync(targ, 0, targ.Length); //write to new file
+                    await fs.WriteAsync(bytes, 0, bytes.Length); //write to new file
                 }
                 finally
                 {
                     fs.Dispose(); //release after completion
                 }
-                while (argclonelist.Count < 8) argclonelist.Add(false);
+                while (linkArgList.Count < 8) linkArgList.Add(false);
                 // Drops the content and points the file name at the saved file, so the server gets
                 // a path rather than the payload.
-                argclonelist[1] = null;
-                argclonelist[2] = new Uri(format).LocalPath;
-                argclonelist[7] = true;
-                argclone[0] = argclonelist;
+                linkArgList[1] = null;
+                linkArgList[2] = new Uri(filePath).LocalPath;
+                linkArgList[7] = true;
+                linkArgs[0] = linkArgList;
 
                 return await _DispatchAsync("tsm_linkdoc", args);
             }

@@ -50,7 +50,7 @@ namespace TsmWebService.DAL.Tsm6
 
             _workerPath = _config.GetSection("Path").Value;
 
-            string path;
+            string maxSetting;
 
             int max;
 
@@ -74,9 +74,9 @@ namespace TsmWebService.DAL.Tsm6
 
             _logger.Debug("Configured Worker exe path to: {0}", _workerPath);
 
-            path = _config.GetSection("Max").Value;
+            maxSetting = _config.GetSection("Max").Value;
 
-            if(!int.TryParse(path, out max) || max == 0)
+            if(!int.TryParse(maxSetting, out max) || max == 0)
                 max = Environment.ProcessorCount * 2;
 
             _logger.Debug("Configured Max Workers to: {0}", max);

@@ -17,7 +17,7 @@ namespace TsmWebService.API.UTA.Objects
 
          public string CreateUrl(HttpContext context)
         {
-            UriBuilder uritBuilder = 
+            UriBuilder uriBuilder = 
                 new UriBuilder()
                     {
                         Scheme = context.Request.Scheme,
@@ -29,7 +29,7 @@ namespace TsmWebService.API.UTA.Objects
                         Path =  context.Request.PathBase + "/" + Type.ToString().ToLower() + "/"
                     };
 
-            return uritBuilder.ToString();
+            return uriBuilder.ToString();
         }
     }
 }

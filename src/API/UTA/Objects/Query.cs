@@ -214,12 +214,12 @@ namespace TsmWebService.API.UTA.Objects
 
             Where = clauses.Select((m, i) => m.Groups["name"].Value + " " + m.Groups["op"].Value + " @p" + i).ToList();
 
-            var result1 = "SELECT " + this.FieldString + " FROM " + Names(table);
+            var selectString = "SELECT " + this.FieldString + " FROM " + Names(table);
 
             if(HasWhere)
-                result1 += " WHERE " + WhereString;
+                selectString += " WHERE " + WhereString;
 
-            return result1;
+            return selectString;
         }
 
         private static string Names(string names) {
