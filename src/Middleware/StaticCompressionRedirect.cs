@@ -52,7 +52,7 @@ namespace TsmWebService.Middleware
 
                 if (originalFileInfo.Exists)
                 {
-                    string gzipUrl = Path.Combine(context.Request.Path + ".gz");
+                    string gzipUrl = context.Request.Path + ".gz";
                     string gzipPath = Path.Combine(_env.WebRootPath, gzipUrl.TrimStart(new char[] { '/', '\\' }));
 
                     FileInfo gzipFileInfo = new FileInfo(gzipPath);

@@ -102,7 +102,7 @@ namespace TsmWebService.Middleware
                                 session = await _apiService.CreateSessionAsync(dataSource.Path);
                                 // Login before first request.
                                 // Cant tell a specific apiKeys agent before login.
-                                var keyRequest = await ((IApiDispatch)session).DispatchAsync("worker", "get_record", "keys", "", apiKey, "key");
+                                await session.DispatchAsync("worker", "get_record", "keys", "", apiKey, "key");
                                 var loginResult = await session.LoginAsync();
                                 if (!(bool)loginResult.Value)
                                 {

@@ -74,7 +74,7 @@ namespace TsmWebService.API.Tsm6
                 {
                     // Only the first data row is kept; an array with only a header row becomes an
                     // empty object.
-                    apiResult.Value = (object)new Tsm6Table(value).FirstOrDefault() ?? new object();
+                    apiResult.Value = new Tsm6Table(value).FirstOrDefault() ?? new object();
 
                     timer?.Log("Object converted");
                 }

@@ -14,7 +14,7 @@ namespace TsmWebService.API.Tsm6
         /// Ticks over Frequency gives sub-millisecond precision, e.g. 3,000,000 ticks at 10,000,000
         /// Hz is 300 ms.
         /// </summary>
-        public double ElapsedMilliseconds { get { return (double)_stopwatch.ElapsedTicks / (double)Stopwatch.Frequency * 1000; } }
+        public double ElapsedMilliseconds { get { return (double)_stopwatch.ElapsedTicks / Stopwatch.Frequency * 1000; } }
         public Timer(string id) 
         {
             _id = id;

@@ -53,7 +53,7 @@ namespace TsmWebService.API.Tsm6
                     try
                     {
                         timer.Log("Creating session for id: {0}, path: {1}", apiDataSource.Id, apiDataSource.Path);
-                        apiSession = await ((ApiServiceBase)apiService).CreateSessionAsync(apiDataSource);
+                        apiSession = await apiService.CreateSessionAsync(apiDataSource);
                     }
                     catch (Exception e)
                     {

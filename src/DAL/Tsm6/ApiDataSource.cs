@@ -159,7 +159,7 @@ namespace TsmWebService.DAL.Tsm6
 
             // Call into the worker thread to the the syswatch results
             var results = await WorkerService.ForceDispatchAsync(
-                "check_syswatch", this) as Tsm.IApiResult;
+                "check_syswatch", this);
 
             // Anything other than a boxed true, including a null or non-result reply, counts as
             // offline and sets the property.

@@ -272,7 +272,7 @@ namespace TsmWebService.DAL.Tsm6
                     path = Path.Combine(new Uri(DataSource.Path).LocalPath, path);
                 }
 
-                if (!Directory.Exists(path)) path = ((ApiDataSourceBase)DataSource).Path;
+                if (!Directory.Exists(path)) path = DataSource.Path;
 
                 // A servcardid of 0 goes to MailAttachments; any other, such as 42, goes to
                 // TSMArchive\J_42.

@@ -168,7 +168,7 @@ namespace TsmWebService.DAL.Tsm6
 
         public dynamic Dispatch(string functionName, params dynamic[] arguments)
         {
-            var result = (dynamic)null;
+            dynamic result = null;
             try
             {
                 Log.Debug("Dispatching {1} on worker {0}:{2}", Pid, functionName, Thread.CurrentThread.ManagedThreadId);

@@ -508,9 +508,7 @@ namespace TsmWebService.DAL.Tsm6
 
             var objectArgs = Util.Flatten(args.Skip(1));
 
-            var processedArgs = workerState.Concat(objectArgs).ToList();
-
-            return processedArgs.ToArray();
+            return workerState.Concat(objectArgs).ToArray();
         }
     }
 }
