@@ -78,7 +78,7 @@ namespace TsmWebService.DAL.Tsm6
 
             // The timer is stopped on both paths so no callback fires after disposal starts.
             if (_timer != null)
-                _timer.Change(-1, -1);
+                _timer.Change(Timeout.Infinite, Timeout.Infinite);
 
             // Only an explicit Dispose releases the timer; the finalizer leaves managed objects
             // alone.

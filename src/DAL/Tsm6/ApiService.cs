@@ -200,7 +200,7 @@ namespace TsmWebService.DAL.Tsm6
 
             // Stops further ticks before anything is disposed, so Cleanup does not run against
             // disposed sources.
-            _timer?.Change(-1, -1);
+            _timer?.Change(Timeout.Infinite, Timeout.Infinite);
             if (disposing)
             {
                 // Sources are disposed before sessions. Sessions still refer to their source while

@@ -106,7 +106,7 @@ namespace TsmWebService.DAL.Tsm6
 
             _disposed = true;
 
-            this._timer?.Change(-1, -1);
+            this._timer?.Change(Timeout.Infinite, Timeout.Infinite);
 
             this._worker.Values.ToList().ForEach(w => {
                 if(w != null) {
