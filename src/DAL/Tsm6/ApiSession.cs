@@ -289,10 +289,7 @@ namespace TsmWebService.DAL.Tsm6
                     Directory.CreateDirectory(path);
                 }
                 var filePath = Path.Combine(path, filename);
-                // The trailing separator makes sure a sibling folder that shares the prefix cannot
-                // pass the containment check.
-                string folder = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                if (!Path.GetFullPath(filePath).StartsWith(folder, StringComparison.OrdinalIgnoreCase))
+                if (!WorkerService.IsWithinFolder(path, filePath))
                 {
                     throw new ArgumentException("Attachment file name must stay inside the archive folder", "filename");
                 }

@@ -476,7 +476,7 @@ namespace TsmWebService.DAL.Tsm6
             return result;
         }
 
-        private static bool IsWithinFolder(string baseFolder, string path) {
+        internal static bool IsWithinFolder(string baseFolder, string path) {
 
             string root = Path.GetFullPath(string.IsNullOrEmpty(baseFolder) ? "." : baseFolder);
 
