@@ -161,7 +161,7 @@ namespace TsmWebService.DAL.Tsm6
             var results = await WorkerService.ForceDispatchAsync(
                 "check_syswatch", this);
 
-            // Anything other than a boxed true, including a null or non-result reply, counts as
+            // Anything other than a boxed true, including a null reply, counts as
             // offline and sets the property.
             if (results != null && results.Value is bool && (bool)results.Value)
                 IsOnline = true;
